@@ -19,3 +19,6 @@ public sealed record RemoteAcknowledgement(Guid CommandId, bool Accepted, string
 /// A single poll returns both the current status and one command acknowledgement.
 /// </summary>
 public sealed record RemotePoll(int SchemaVersion, RemoteStatus Status, RemoteAcknowledgement Acknowledgement) : IVersioned;
+/// <summary>Mode is set only for a start command.</summary>
+public sealed record RemoteCommand(Guid Id, string Kind, string? Mode, DateTimeOffset ExpiresAt);
+public sealed record RemotePollResponse(int SchemaVersion, RemoteCommand? Command) : IVersioned;

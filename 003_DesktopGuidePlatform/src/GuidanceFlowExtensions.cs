@@ -35,6 +35,7 @@ public enum GuideMarkerState
     FocusRequired = 5,
     WaitingForPage = 6,
     BrowserTargetUnconfirmed = 7,
+    AwaitingAdvancementInput = 8,
 }
 
 public interface IBrowserTargetResolver
