@@ -161,7 +161,7 @@ public sealed class App : Application
             }
             // If no lesson matches the `--lesson` id, the view model keeps its own default
             // selection.
-            string requestedLesson = UiCheck.Argument("--lesson");
+            string requestedLesson = UiCheck.Argument("--lesson", "");
             var requestedChoice = vm.LessonChoices.FirstOrDefault(l => l.Id == requestedLesson);
             if (requestedChoice is not null)
             {
@@ -270,10 +270,10 @@ public sealed class App : Application
                 Dispatcher.UIThread.Post(() =>
                 {
                     if (vm.ObservationConsent &&
-                        controller.Mode is InteractionMode.ShowMeHowFixed or InteractionMode.NextActionAutonomous &&
+                        controller.Mode is InteractionMode.Guided or InteractionMode.Demonstrate &&
                         !pointer.ReducedMotion &&
                         epoch == controller.Permissions.Epoch &&
-                        controller.State is LessonState.Guiding or LessonState.Completing)
+                        controller.State is LessonState.Pointing or LessonState.AwaitingUserAction)
                     {
                         overlay.ShowTravel(point);
                     }
@@ -290,9 +290,9 @@ public sealed class App : Application
                 Dispatcher.UIThread.Post(() =>
                 {
                     if (vm.ObservationConsent &&
-                        controller.Mode is InteractionMode.ShowMeHowFixed or InteractionMode.NextActionAutonomous &&
+                        controller.Mode is InteractionMode.Guided or InteractionMode.Demonstrate &&
                         epoch == controller.Permissions.Epoch &&
-                        controller.State is LessonState.Guiding or LessonState.Completing)
+                        controller.State is LessonState.Pointing or LessonState.AwaitingUserAction)
                     {
                         if (bounds is not null) highlight.ShowTarget(bounds);
                         overlay.ShowTarget(point, instruction, action, pointer.ReducedMotion);
@@ -304,6 +304,21 @@ public sealed class App : Application
                 overlay.Hide();
                 highlight.Hide();
                 companion.ClearTarget();
+            });
+            // A proposal on offer in Demonstrate mode opens one approval window; a new or withdrawn
+            // proposal closes it. A refused demonstration becomes a notice.
+            ApprovalWindow? approval = null;
+            controller.ProposalChanged += proposal => Dispatcher.UIThread.Post(() =>
+            {
+                approval?.Close();
+                approval = null;
+                if (proposal is null || controller.Mode != InteractionMode.Demonstrate) return;
+                approval = new ApprovalWindow(proposal, async () =>
+                {
+                    try { await controller.DemonstrateAsync(proposal); }
+                    catch (SafetyException exception) { vm.Notice = exception.Message; }
+                });
+                approval.Show();
             });
             var nativeInput = this.services.GetRequiredService<IInputExecutor>() as WindowsInputExecutor;
             if (nativeInput is not null)
@@ -330,7 +345,7 @@ public sealed class App : Application
                     {
                         if (generation != Interlocked.Read(ref cursorGeneration) ||
                             epoch != controller.Permissions.Epoch ||
-                            controller.State is not (LessonState.Acting or LessonState.Verifying))
+                            controller.State is not (LessonState.AutonomousActing or LessonState.ActionExecuting or LessonState.Verifying))
                         {
                             return;
                         }

@@ -76,7 +76,7 @@ internal static class InputOverlayCheck
                 // redrawn by work that started before a revoke.
                 if (epoch != permissions.Epoch) return;
                 if (phase == "moving") overlay.ShowTravel((x, y));
-                else overlay.ShowTarget((x, y), "Creating a disposable meeting", "agent_click");
+                else overlay.ShowTarget((x, y), "Creating a disposable meeting", "agent_click", false);
             });
             input.CursorHidden += _ => Dispatcher.UIThread.Post(overlay.Hide);
             try

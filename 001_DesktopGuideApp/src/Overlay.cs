@@ -6,6 +6,8 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using DesktopGuide.Core;
 using DesktopGuide.Windows;
+using Geometry = Avalonia.Media.Geometry;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace DesktopGuide.App;
 
@@ -171,5 +173,49 @@ public sealed class OverlayWindow : Window
         var placement = MarkerPlacement.Calculate(anchor, screen?.WorkingArea ?? new PixelRect(point.X - 500, point.Y - 500, 1000, 1000), screen?.Scaling ?? 1);
         Position = placement.Position;
         marker.SetTarget(placement.AnchorX, placement.AnchorY, instruction, expectedAction, showCallout);
+    }
+}
+
+public sealed class HighlightWindow : Window
+{
+    private readonly Border outline = CreateOutline();
+
+    public HighlightWindow()
+    {
+        CanResize = false;
+        ShowInTaskbar = false;
+        Topmost = true;
+        WindowDecorations = WindowDecorations.None;
+        Background = Brushes.Transparent;
+        ShowActivated = false;
+        // Like the marker, the outline must never take clicks meant for the target it frames.
+        IsHitTestVisible = false;
+        TransparencyLevelHint = [WindowTransparencyLevel.Transparent];
+        Content = outline;
+        SetMode(false);
+        Opened += (_, _) => { if (TryGetPlatformHandle() is { } handle) WindowStyles.ConfigureOverlay(handle.Handle); };
+    }
+
+    public static Border CreateOutline() => new() { BorderThickness = new(3), CornerRadius = new(8), BoxShadow = BoxShadows.Parse("0 0 0 1 #E6FFFFFF") };
+
+    public static void ApplyMode(Border outline, bool autonomous)
+    {
+        // The same stroke colours as the marker, so outline and cursor read as one guide.
+        outline.BorderBrush = Brush.Parse(autonomous ? "#EF5270" : "#48CA83");
+        outline.Background = Brush.Parse(autonomous ? "#14EF5270" : "#1448CA83");
+    }
+
+    public void SetMode(bool autonomous) => ApplyMode(outline, autonomous);
+
+    public void ShowTarget(PhysicalRect target)
+    {
+        // The target is in physical pixels; the window is sized in units of its screen's scaling,
+        // with a 6-unit margin so the outline sits just outside the target's edge.
+        var scaling = Screens.ScreenFromPoint(new PixelPoint(target.Left, target.Top))?.Scaling ?? 1;
+        var margin = (int)Math.Ceiling(6 * scaling);
+        Position = new PixelPoint(target.Left - margin, target.Top - margin);
+        Width = (target.Width + 2 * margin) / scaling;
+        Height = (target.Height + 2 * margin) / scaling;
+        Show();
     }
 }
