@@ -16,7 +16,7 @@ public sealed partial class CompanionWindow
     // presentation they decide what is shown.
     private static readonly StyledProperty<bool> HasLessonProperty = AvaloniaProperty.Register<CompanionWindow, bool>("HasLesson");
     private static readonly StyledProperty<bool> ReducedMotionProperty = AvaloniaProperty.Register<CompanionWindow, bool>("ReducedMotion");
-    private static readonly IEasing Easing = new CubicEaseOut();
+    private static readonly IEasing EaseOut = new CubicEaseOut();
     private readonly Stopwatch clock = new();
     private bool expanded;
     private bool docked;
@@ -221,7 +221,7 @@ public sealed partial class CompanionWindow
     private void Animate(double progress, bool opening)
     {
         var frame = this.FindControl<Border>("CompanionFrame")!;
-        var open = Easing.Ease(opening ? progress : 1 - progress);
+        var open = EaseOut.Ease(opening ? progress : 1 - progress);
         frame.Opacity = 0.2 + 0.8 * open;
         frame.RenderTransformOrigin = new RelativePoint(1, 1, RelativeUnit.Relative);
         frame.RenderTransform = open >= 1 ? null : new ScaleTransform(0.9 + 0.1 * open, 0.9 + 0.1 * open);
