@@ -30,7 +30,7 @@ public static class Fakes
     public static VerificationResult Confirmed(ScreenFrame frame) => new("CONFIRMED", [new Evidence(frame.Observation.Id, "Saved is shown")], [], null);
 
     public static TurnResponse Response(Guid session, TurnRequest request, ScreenFrame frame, GuidanceStep step, VerificationResult? verification = null, ActionProposal? proposal = null, bool completed = false) =>
-        new(1, session, request.SessionVersion + 1, request.TurnId, frame.Observation.Id, "fake", step, verification, proposal, completed);
+        new(1, session, request.SessionVersion + 1, request.TurnId, frame.Observation.Id, "fake", step, verification!, proposal, completed);
 
     /// <summary>Waits for a condition set by background work, five seconds at most.</summary>
     public static async Task Until(Func<bool> condition)
