@@ -6,10 +6,10 @@ namespace DesktopGuide.Tests;
 
 #pragma warning disable CS0067 // fake events the tests never raise
 
-/// <summary>Frames, steps and responses that pass the local checks, for the tests to build on.</summary>
+/// <summary>Frames, steps and responses that pass the local checks.</summary>
 public static class Fakes
 {
-    public static CaptureSource Source(string label = "Desktop Guide Training Sandbox", string kind = "window") => new(Guid.NewGuid(), Guid.NewGuid(), label, kind);
+    public static CaptureSource Source(string label = "Desktop Guide Training Sandbox") => new(Guid.NewGuid(), Guid.NewGuid(), label, "window");
 
     public static Geometry Geometry(CaptureSource source) => new(Guid.NewGuid(), source.ScopeId, new PhysicalRect(0, 0, 1920, 1080), 1920, 1080, 96, "monitor-1", source.TargetId, new Bounds(0, 0, 1, 1), new Bounds(0, 0, 1, 1));
 
@@ -22,18 +22,18 @@ public static class Fakes
 
     public static GuidanceStep Step(ScreenFrame frame, string action = "click", string instruction = "Click Save", Target? target = null, bool noTarget = false) =>
         new(Guid.NewGuid(), frame.Observation.Id, instruction, "It keeps your note.", noTarget ? null! : target ?? Target(frame), action,
-            [new Postcondition("visible_text", "Saved")], [], [new Evidence(frame.Observation.Id, "The button is visible")], []);
+            [new("visible_text", "Saved")], [], [new(frame.Observation.Id, "The button is visible")], []);
 
     public static ActionProposal Proposal(ScreenFrame frame, InputAction? action = null, string effect = "Keeps the note") =>
         new(Guid.NewGuid(), frame.Observation.Id, frame.Geometry.Id, action ?? new InputAction("click", 0.5, 0.45, "left"), effect, "low", false);
 
-    public static VerificationResult Confirmed(ScreenFrame frame) => new("CONFIRMED", [new Evidence(frame.Observation.Id, "Saved is shown")], [], null);
+    public static VerificationResult Confirmed(ScreenFrame frame) => new("CONFIRMED", [new(frame.Observation.Id, "Saved is shown")], [], null);
 
-    public static TurnResponse Response(Guid session, TurnRequest request, ScreenFrame frame, GuidanceStep step, VerificationResult? verification = null, ActionProposal? proposal = null, bool completed = false) =>
-        new(1, session, request.SessionVersion + 1, request.TurnId, frame.Observation.Id, "fake", step, verification!, proposal, completed);
+    /// <summary>SessionId is left empty for FakeGuidanceApi to fill in.</summary>
+    public static TurnResponse Response(TurnRequest request, ScreenFrame frame, GuidanceStep step, VerificationResult? verification = null, ActionProposal? proposal = null, bool completed = false) =>
+        new(1, Guid.Empty, request.SessionVersion + 1, request.TurnId, frame.Observation.Id, "fake", step, verification!, proposal, completed);
 
-    /// <summary>Waits for a condition set by background work, five seconds at most.</summary>
-    public static async Task Until(Func<bool> condition)
+        public static async Task Until(Func<bool> condition)
     {
         for (var i = 0; i < 500 && !condition(); i++) await Task.Delay(10);
         Assert.True(condition());
@@ -46,43 +46,38 @@ public sealed class ManualClock : TimeProvider
     public override DateTimeOffset GetUtcNow() => Now;
 }
 
+/// <summary>One fixed geometry per source; the pixels change only when Digest does.</summary>
 public sealed class FakeCapture : IScreenCapture
 {
     private readonly Dictionary<Guid, Geometry> geometries = [];
     public string Digest { get; set; } = "digest-1";
-    public int Stops { get; private set; }
     public IReadOnlyList<CaptureSource> ListSources() => [];
-    public Task<ScreenFrame> CaptureAsync(CaptureSource source, IReadOnlyList<Bounds> masks, CancellationToken cancellation)
+    public Task<ScreenFrame> CaptureAsync(CaptureSource source, IReadOnlyList<Bounds> masks, CancellationToken _)
     {
-        cancellation.ThrowIfCancellationRequested();
+        _.ThrowIfCancellationRequested();
         lock (geometries)
         {
             if (!geometries.TryGetValue(source.ScopeId, out var geometry)) geometries[source.ScopeId] = geometry = Fakes.Geometry(source);
             return Task.FromResult(Fakes.Frame(geometry, Digest) with { PrivacyMasks = masks });
         }
     }
-    public void StopCapture() => Stops++;
     public void Dispose() { }
 }
 
 public sealed class FakeTracker : IWindowTracker
 {
-    public bool Foreground { get; set; } = true;
-    public bool IsForegroundAndVisible(CaptureSource source) => Foreground;
-    public bool IsCurrentGeometry(CaptureSource source, Geometry geometry) => true;
-    public bool IsPointVisible(CaptureSource source, int x, int y) => true;
-    public bool HasMeaningfulChange(ScreenFrame before, ScreenFrame after) => false;
+    public bool IsForegroundAndVisible(CaptureSource s) => true;
+    public bool IsCurrentGeometry(CaptureSource s, Geometry g) => true;
+    public bool IsPointVisible(CaptureSource s, int x, int y) => true;
+    public bool HasMeaningfulChange(ScreenFrame a, ScreenFrame b) => false;
     public bool IsLocked => false;
 }
 
 public sealed class FakeActivity : IUserActivityObserver
 {
-    public event Action? Activity;
-    public event Action? Takeover;
-    public event Action? EmergencyStop;
-    public event Action? SessionUnavailable;
+    public event Action? Activity, Takeover, EmergencyStop, SessionUnavailable;
     public bool IsAssistantInputActive { get; set; }
-    public void IgnoreWindow(nint handle) { }
+    public void IgnoreWindow(nint h) { }
     public bool HotkeyRegistered => true;
     public bool TrackingAvailable => true;
     public bool ObservationEnabled { get; set; }
@@ -93,17 +88,17 @@ public sealed class FakeActivity : IUserActivityObserver
 public sealed class FakePointer : IPointerGuide
 {
     public List<Target> Pointed { get; } = [];
-    public Task PointAsync(ScreenFrame frame, Target target, CaptureSource source, CancellationToken cancellation) { lock (Pointed) Pointed.Add(target); return Task.CompletedTask; }
+    public Task PointAsync(ScreenFrame f, Target target, CaptureSource s, CancellationToken _) { lock (Pointed) Pointed.Add(target); return Task.CompletedTask; }
     public void Hide() { }
 }
 
-/// <summary>Consumes the capability as a real executor must before it sends input.</summary>
+/// <summary>Consumes the capability, as a real executor must before it sends input.</summary>
 public sealed class FakeExecutor(PermissionSupervisor permissions) : IInputExecutor
 {
     public List<DispatchLease> Leases { get; } = [];
-    public Task<ActionReceipt> ExecuteAsync(LocalCapability capability, ActionProposal proposal, ScreenFrame frame, CaptureSource source, CancellationToken cancellation)
+    public Task<ActionReceipt> ExecuteAsync(LocalCapability c, ActionProposal proposal, ScreenFrame frame, CaptureSource s, CancellationToken _)
     {
-        Leases.Add(permissions.Consume(capability, proposal, frame, true));
+        Leases.Add(permissions.Consume(c, proposal, frame, true));
         return Task.FromResult(new ActionReceipt(proposal.Id, "dispatched", permissions.Epoch));
     }
     public void ReleaseHeldControls() { }
@@ -113,8 +108,8 @@ public sealed class FakeHandoff(PermissionSupervisor permissions) : IApplication
 {
     public CaptureSource Opened { get; } = Fakes.Source("WhatsApp");
     public IReadOnlyList<string> SupportedApplications => ["whatsapp"];
-    public Task<ApplicationHandoffResult> OpenAsync(LocalCapability capability, ActionProposal proposal, ScreenFrame frame, CaptureSource source, CancellationToken cancellation) =>
-        Task.FromResult(new ApplicationHandoffResult(Opened, permissions.Consume(capability, proposal, frame, true)));
+    public Task<ApplicationHandoffResult> OpenAsync(LocalCapability c, ActionProposal p, ScreenFrame f, CaptureSource s, CancellationToken _) =>
+        Task.FromResult(new ApplicationHandoffResult(Opened, permissions.Consume(c, p, f, true)));
 }
 
 public sealed class FakeStore : ILocalSessionStore
@@ -129,24 +124,24 @@ public sealed class FakeStore : ILocalSessionStore
 public sealed class FakeAudio : IAudioCapture
 {
     public byte[] Clip { get; set; } = new byte[1000];
-    public bool Recording { get; private set; }
-    public void Start() => Recording = true;
-    public Task<byte[]> StopAsync() { Recording = false; return Task.FromResult(Clip); }
-    public void Cancel() => Recording = false;
+    public bool Recording => false;
+    public void Start() { }
+    public Task<byte[]> StopAsync() => Task.FromResult(Clip);
+    public void Cancel() { }
     public void Dispose() { }
 }
 
 public sealed class FakeSpeech : ISpeechPlayback
 {
     public void Stop() { }
-    public void Play(byte[] wav) { }
+    public void Play(byte[] w) { }
     public void Dispose() { }
 }
 
 /// <summary>
-/// The lesson service: versions advance one per accepted turn or intent; each turn answers from
-/// Script when it holds an entry, otherwise with a new click step (confirming the previous one)
-/// or, for a locate, the same step.
+/// The lesson service: the version advances one per accepted turn or intent. A turn answers from
+/// Script when it holds an entry; otherwise a locate gets the same step and any other turn a new
+/// click step, confirming the previous one except on resume.
 /// </summary>
 public sealed class FakeGuidanceApi : IGuidanceApiClient
 {
@@ -163,39 +158,34 @@ public sealed class FakeGuidanceApi : IGuidanceApiClient
     public Queue<Func<TurnRequest, ScreenFrame, TurnResponse>> Script { get; } = new();
 
     private SessionView View() => new(1, SessionId, Guid.Empty, "goal", "guide", "en", "standard", Guid.Empty, Version, State, "sandbox", false, 0, DateTimeOffset.UtcNow, "fake", Pending);
-    public Task<SessionView> CreateAsync(SessionCreate request, CancellationToken cancellation) => Task.FromResult(View() with { ScopeId = request.ScopeId, Goal = request.Goal });
-    public Task<SessionView> GetAsync(Guid session, CancellationToken cancellation) => Task.FromResult(View());
-    public Task<TurnResponse> TurnAsync(Guid session, TurnRequest request, ScreenFrame frame, CancellationToken cancellation)
+    public Task<SessionView> CreateAsync(SessionCreate request, CancellationToken _) => Task.FromResult(View() with { ScopeId = request.ScopeId });
+    public Task<SessionView> GetAsync(Guid s, CancellationToken _) => Task.FromResult(View());
+    public Task<TurnResponse> TurnAsync(Guid session, TurnRequest request, ScreenFrame frame, CancellationToken _)
     {
-        lock (Turns) Turns.Add(request);
+        Turns.Add(request);
         if (FailingTurns > 0) { FailingTurns--; throw Failure; }
         var response = Script.TryDequeue(out var next) ? next(request, frame)
-            // A locate grounds the same step again on the new image.
-            : request is { EventKind: "locate", PreviousStep: { } same } ? Fakes.Response(session, request, frame, same with { SourceObservationId = frame.Observation.Id, Evidence = [new(frame.Observation.Id, "still visible")] })
-            : Fakes.Response(session, request, frame, Fakes.Step(frame), request.PreviousStep is null || request.EventKind == "resume" ? null : Fakes.Confirmed(frame));
-        Version = response.SessionVersion;
-        Pending = response.Step;
-        return Task.FromResult(response);
+            : request is { EventKind: "locate", PreviousStep: { } same } ? Fakes.Response(request, frame, same with { SourceObservationId = frame.Observation.Id, Evidence = [new(frame.Observation.Id, "still visible")] })
+            : Fakes.Response(request, frame, Fakes.Step(frame), request.PreviousStep is null || request.EventKind == "resume" ? null : Fakes.Confirmed(frame));
+        (Version, Pending) = (response.SessionVersion, response.Step);
+        return Task.FromResult(response.SessionId == Guid.Empty ? response with { SessionId = session } : response);
     }
-    public Task<SessionView> IntentAsync(Guid session, string intent, int version, CancellationToken cancellation)
+    public Task<SessionView> IntentAsync(Guid s, string intent, int version, CancellationToken _)
     {
         lock (Intents) Intents.Add(intent);
-        Version = version + 1;
-        State = intent == "stop" ? "STOPPED" : intent == "pause" ? "PAUSED" : "ACTIVE";
+        (Version, State) = (version + 1, intent == "stop" ? "STOPPED" : "ACTIVE");
         return Task.FromResult(View());
     }
-    public Task<QuestionResponse> QuestionAsync(Guid session, int version, string text, CancellationToken cancellation) => Task.FromResult(new QuestionResponse("Answer to " + text, "fake"));
-    public Task EventAsync(Guid session, LearnerEvent request, CancellationToken cancellation) { Events.Add(request); return Task.CompletedTask; }
-    public Task<string> TranscribeAsync(byte[] wav, CancellationToken cancellation) => Task.FromResult(Transcript);
-    public Task<byte[]> SynthesizeAsync(string text, CancellationToken cancellation) => Task.FromResult(new byte[100]);
-    public Task DeleteAsync(Guid session, CancellationToken cancellation) => Task.CompletedTask;
+    public Task<QuestionResponse> QuestionAsync(Guid s, int v, string text, CancellationToken _) => Task.FromResult(new QuestionResponse("Answer to " + text, "fake"));
+    public Task EventAsync(Guid s, LearnerEvent e, CancellationToken _) { Events.Add(e); return Task.CompletedTask; }
+    public Task<string> TranscribeAsync(byte[] w, CancellationToken _) => Task.FromResult(Transcript);
+    public Task<byte[]> SynthesizeAsync(string t, CancellationToken _) => Task.FromResult(new byte[100]);
+    public Task DeleteAsync(Guid s, CancellationToken _) => Task.CompletedTask;
 }
 
-/// <summary>A LessonController wired to the fakes above.</summary>
 public sealed class LessonRig : IDisposable
 {
     public FakeCapture Capture { get; } = new();
-    public FakeTracker Tracker { get; } = new();
     public FakeActivity Activity { get; } = new();
     public FakePointer Pointer { get; } = new();
     public FakeGuidanceApi Api { get; } = new();
@@ -210,9 +200,8 @@ public sealed class LessonRig : IDisposable
 
     public LessonRig()
     {
-        Executor = new(Permissions);
-        Handoff = new(Permissions);
-        Controller = new(Capture, Tracker, Activity, Pointer, Executor, Api, Store, new FakeAudio(), new FakeSpeech(), Permissions, applicationHandoff: Handoff);
+        (Executor, Handoff) = (new(Permissions), new(Permissions));
+        Controller = new(Capture, new FakeTracker(), Activity, Pointer, Executor, Api, Store, new FakeAudio(), new FakeSpeech(), Permissions, applicationHandoff: Handoff);
         Controller.ProposalChanged += p => Offered = p;
         Controller.Notice += n => { lock (Notices) Notices.Add(n); };
     }

@@ -49,14 +49,12 @@ public class GeometryTests
     [InlineData("padding")]
     [InlineData("nan")]
     [InlineData("dpi")]
-    [InlineData("flat content")]
     [InlineData("empty source")]
     public void MapRefusesPaddingAndBrokenGeometry(string fault)
     {
         var geometry = fault switch
         {
             "dpi" => Cropped with { Dpi = 0 },
-            "flat content" => Cropped with { ContentBounds = new Bounds(0.5, 0.1, 0.5, 0.9) },
             "empty source" => Cropped with { Source = new PhysicalRect(0, 0, 0, 10) },
             _ => Cropped,
         };

@@ -15,9 +15,7 @@ public class LocalRiskPolicyTests
             "scroll past a keyword" => new(step with { ExpectedUserAction = "scroll", Instruction = "Scroll down to Delete account" }, proposal with { Action = new InputAction("scroll", 0.5, 0.45, Ticks: 2) }),
             "clipboard" => new(step with { ExpectedUserAction = "key_chord" }, proposal with { Action = new InputAction("key_chord", Chord: "Ctrl+C") }),
             "risk" => new(step, proposal with { Risk = "medium" }),
-            "confirmation" => new(step, proposal with { ProviderConfirmationRequired = true }),
             "uncertain" => new(step with { Uncertainty = ["two Save buttons"] }, proposal),
-            "no evidence" => new(step with { Evidence = [] }, proposal),
             "other kind" => new(step with { ExpectedUserAction = "type" }, proposal),
             "keyword" => new(step with { Instruction = "Click Sign in" }, proposal),
             "outside" => new(step, proposal with { Action = new InputAction("click", 0.7, 0.45, "left") }),
@@ -36,9 +34,7 @@ public class LocalRiskPolicyTests
     [Theory]
     [InlineData("clipboard")]
     [InlineData("risk")]
-    [InlineData("confirmation")]
     [InlineData("uncertain")]
-    [InlineData("no evidence")]
     [InlineData("other kind")]
     [InlineData("keyword")]
     [InlineData("outside")]

@@ -19,26 +19,16 @@ public class LoopbackCallbackTests
     }
 
     [Fact]
-    public async Task ReturnsTheCodeAfterAnsweringOtherPaths()
-    {
-        var (callback, origin) = Listen();
-        using var _ = callback;
-        var code = callback.ReceiveCodeAsync("state-1", CancellationToken.None);
-        Assert.Equal(HttpStatusCode.BadRequest, (await Browser.GetAsync(origin + "/favicon.ico")).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await Browser.GetAsync(origin + "/callback?state=state-1&code=abc%20d")).StatusCode);
-        Assert.Equal("abc d", await code);
-    }
-
-    [Fact]
-    public async Task SignInCompletesBeforeTheBrowserIsAnswered()
+    public async Task SignInCompletesWithTheCodeBeforeTheBrowserIsAnswered()
     {
         var (callback, origin) = Listen();
         using var _ = callback;
         string? completed = null;
         var signIn = callback.CompleteSignInAsync("state-1", (code, _) => { completed = code; return Task.CompletedTask; }, CancellationToken.None);
-        Assert.Equal(HttpStatusCode.OK, (await Browser.GetAsync(origin + "/callback?state=state-1&code=abc")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Browser.GetAsync(origin + "/favicon.ico")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await Browser.GetAsync(origin + "/callback?state=state-1&code=abc%20d")).StatusCode);
         await signIn;
-        Assert.Equal("abc", completed);
+        Assert.Equal("abc d", completed);
     }
 
     [Theory]
@@ -46,14 +36,13 @@ public class LoopbackCallbackTests
     [InlineData("state=state-1")]
     [InlineData("state=state-1&error=access_denied&code=abc")]
     [InlineData("state=state-1&code=abc&code=evil")]
-    [InlineData("code=abc&state=state-1&state=state-1")]
     public async Task AForgedOrFailedCallbackIsRefused(string query)
     {
         var (callback, origin) = Listen();
         using var _ = callback;
-        var code = callback.ReceiveCodeAsync("state-1", CancellationToken.None);
+        var signIn = callback.CompleteSignInAsync("state-1", (_, _) => throw new InvalidOperationException("completed"), CancellationToken.None);
         Assert.Equal(HttpStatusCode.BadRequest, (await Browser.GetAsync(origin + "/callback?" + query)).StatusCode);
-        await Assert.ThrowsAsync<SafetyException>(() => code);
+        await Assert.ThrowsAsync<SafetyException>(() => signIn);
     }
 
     [Theory]

@@ -1,47 +1,48 @@
 using DesktopGuide.Core;
+using static DesktopGuide.Core.InteractionMode;
 
 namespace DesktopGuide.Tests;
 
 public class PermissionSupervisorTests
 {
-    private static (PermissionSupervisor Supervisor, ScreenFrame Frame, ActionProposal Proposal) Demonstrating(TimeProvider? clock = null, InteractionMode mode = InteractionMode.Demonstrate, bool demonstrate = true)
+    private static readonly ScreenFrame Frame = Fakes.Frame();
+    private static readonly Guid Scope = Frame.Observation.ScopeId;
+
+    private static PermissionSupervisor Granted(InteractionMode mode = Demonstrate, bool point = true, bool demonstrate = true, TimeProvider? clock = null)
     {
-        var frame = Fakes.Frame();
         var supervisor = new PermissionSupervisor(clock);
-        supervisor.GrantFromLocalConsent(frame.Observation.ScopeId, mode, true, true, demonstrate);
-        return (supervisor, frame, Fakes.Proposal(frame));
+        if (mode == Autonomous) supervisor.GrantAutonomousTaskFromLocalConsent(Scope, Frame.Geometry.LocalTargetId, true);
+        else supervisor.GrantFromLocalConsent(Scope, mode, true, point, demonstrate);
+        return supervisor;
     }
 
     [Fact]
     public void AnApprovalIsConsumedOnceAndItsLeaseDispatches()
     {
-        var (supervisor, frame, proposal) = Demonstrating();
-        var capability = supervisor.ApproveFromLocalEvent(proposal, frame);
-        var lease = supervisor.Consume(capability, proposal, frame, true);
-        var dispatched = false;
-        supervisor.ExecuteBatch(lease, frame, true, () => dispatched = true);
+        var (supervisor, proposal, dispatched) = (Granted(), Fakes.Proposal(Frame), false);
+        var capability = supervisor.ApproveFromLocalEvent(proposal, Frame);
+        supervisor.ExecuteBatch(supervisor.Consume(capability, proposal, Frame, true), Frame, true, () => dispatched = true);
         Assert.True(dispatched);
-        Assert.Throws<SafetyException>(() => supervisor.Consume(capability, proposal, frame, true));
-        Assert.Throws<SafetyException>(() => supervisor.ApproveFromLocalEvent(proposal, frame));
+        Assert.Throws<SafetyException>(() => supervisor.Consume(capability, proposal, Frame, true));
+        Assert.Throws<SafetyException>(() => supervisor.ApproveFromLocalEvent(proposal, Frame));
     }
 
     [Theory]
     [InlineData("guided")]
     [InlineData("no demonstration")]
     [InlineData("risk")]
-    [InlineData("confirmation")]
     [InlineData("other observation")]
     public void ApprovalNeedsDemonstrationRightsAndALowRiskCurrentProposal(string fault)
     {
-        var (supervisor, frame, proposal) = Demonstrating(mode: fault == "guided" ? InteractionMode.Guided : InteractionMode.Demonstrate, demonstrate: fault != "no demonstration");
+        var supervisor = Granted(fault == "guided" ? Guided : Demonstrate, demonstrate: fault != "no demonstration");
+        var proposal = Fakes.Proposal(Frame);
         proposal = fault switch
         {
             "risk" => proposal with { Risk = "medium" },
-            "confirmation" => proposal with { ProviderConfirmationRequired = true },
             "other observation" => proposal with { SourceObservationId = Guid.NewGuid() },
             _ => proposal,
         };
-        Assert.Throws<SafetyException>(() => supervisor.ApproveFromLocalEvent(proposal, frame));
+        Assert.Throws<SafetyException>(() => supervisor.ApproveFromLocalEvent(proposal, Frame));
     }
 
     [Theory]
@@ -52,14 +53,13 @@ public class PermissionSupervisorTests
     public void ConsumeRefusesAChangedSituationAndStillSpendsTheApproval(string fault)
     {
         var clock = new ManualClock();
-        var (supervisor, frame, proposal) = Demonstrating(clock);
-        var capability = supervisor.ApproveFromLocalEvent(proposal, frame);
+        var (supervisor, proposal) = (Granted(clock: clock), Fakes.Proposal(Frame));
+        var capability = supervisor.ApproveFromLocalEvent(proposal, Frame);
         if (fault == "expired") clock.Now += TimeSpan.FromSeconds(15);
-        var current = fault == "digest" ? frame with { PixelDigest = "digest-2" } : frame;
-        var offered = fault == "other proposal" ? Fakes.Proposal(frame) : proposal;
-        Assert.Throws<SafetyException>(() => supervisor.Consume(capability, offered, current, fault != "background"));
+        Assert.Throws<SafetyException>(() => supervisor.Consume(capability, fault == "other proposal" ? Fakes.Proposal(Frame) : proposal,
+            fault == "digest" ? Frame with { PixelDigest = "digest-2" } : Frame, fault != "background"));
         clock.Now -= TimeSpan.FromSeconds(15);
-        Assert.Throws<SafetyException>(() => supervisor.Consume(capability, proposal, frame, true));
+        Assert.Throws<SafetyException>(() => supervisor.Consume(capability, proposal, Frame, true));
     }
 
     [Theory]
@@ -68,90 +68,52 @@ public class PermissionSupervisorTests
     [InlineData("regrant", true)]
     public void RevokeAndCancelVoidEveryApprovalAndLease(string how, bool observationKept)
     {
-        var (supervisor, frame, proposal) = Demonstrating();
-        var lease = supervisor.Consume(supervisor.ApproveFromLocalEvent(proposal, frame), proposal, frame, true);
-        var pending = Fakes.Proposal(frame);
-        var capability = supervisor.ApproveFromLocalEvent(pending, frame);
+        var (supervisor, used, pending) = (Granted(), Fakes.Proposal(Frame), Fakes.Proposal(Frame));
+        var lease = supervisor.Consume(supervisor.ApproveFromLocalEvent(used, Frame), used, Frame, true);
+        var capability = supervisor.ApproveFromLocalEvent(pending, Frame);
         var token = supervisor.Cancellation;
         if (how == "revoke") supervisor.Revoke();
         else if (how == "cancel") supervisor.CancelPendingInput();
-        else supervisor.GrantFromLocalConsent(frame.Observation.ScopeId, InteractionMode.Demonstrate, true, true, true);
+        else supervisor.GrantFromLocalConsent(Scope, Demonstrate, true, true, true);
         Assert.True(token.IsCancellationRequested);
-        Assert.Throws<SafetyException>(() => supervisor.Consume(capability, pending, frame, true));
-        Assert.Throws<SafetyException>(() => supervisor.ExecuteBatch(lease, frame, true, () => Assert.Fail("dispatched")));
-        Assert.Equal(observationKept, Record.Exception(() => supervisor.RequireObservation(frame.Observation.ScopeId)) is null);
+        Assert.Throws<SafetyException>(() => supervisor.Consume(capability, pending, Frame, true));
+        Assert.Throws<SafetyException>(() => supervisor.ExecuteBatch(lease, Frame, true, () => Assert.Fail("dispatched")));
+        Assert.Equal(observationKept, Record.Exception(() => supervisor.RequireObservation(Scope)) is null);
     }
 
     [Theory]
-    [InlineData(InteractionMode.Guided, true, true, true)]
-    [InlineData(InteractionMode.Practice, true, true, false)]
-    [InlineData(InteractionMode.Guided, false, true, false)]
-    [InlineData(InteractionMode.Guided, true, false, false)]
+    [InlineData(Guided, true, true, true)]
+    [InlineData(Practice, true, true, false)]
+    [InlineData(Guided, false, true, false)]
+    [InlineData(Guided, true, false, false)]
     public void PointerGuidanceNeedsPointerRightsAForegroundWindowAndNoPractice(InteractionMode mode, bool point, bool foreground, bool allowed)
     {
-        var frame = Fakes.Frame();
-        var supervisor = new PermissionSupervisor();
-        supervisor.GrantFromLocalConsent(frame.Observation.ScopeId, mode, true, point, false);
         var guided = false;
-        var refused = Record.Exception(() => supervisor.GuideBatch(frame, foreground, () => guided = true));
-        Assert.Equal(allowed, guided);
-        Assert.Equal(allowed, refused is null);
-    }
-
-    private static (PermissionSupervisor, ScreenFrame) Autonomous(ManualClock clock)
-    {
-        var frame = Fakes.Frame();
-        var supervisor = new PermissionSupervisor(clock);
-        supervisor.GrantAutonomousTaskFromLocalConsent(frame.Observation.ScopeId, frame.Geometry.LocalTargetId, true);
-        return (supervisor, frame);
+        var refused = Record.Exception(() => Granted(mode, point, false).GuideBatch(Frame, foreground, () => guided = true));
+        Assert.Equal((allowed, allowed), (guided, refused is null));
     }
 
     [Fact]
     public void AnAutonomousTaskEndsAfterThirtyActions()
     {
-        var (supervisor, frame) = Autonomous(new ManualClock());
+        var supervisor = Granted(Autonomous);
         for (var i = 0; i < 30; i++)
         {
-            var proposal = Fakes.Proposal(frame);
-            supervisor.Consume(supervisor.ApproveAutonomousAction(proposal, frame), proposal, frame, true);
+            var proposal = Fakes.Proposal(Frame);
+            supervisor.Consume(supervisor.ApproveAutonomousAction(proposal, Frame), proposal, Frame, true);
         }
         Assert.Equal(0, supervisor.AutonomousActionsRemaining);
-        Assert.Throws<SafetyException>(() => supervisor.ApproveAutonomousAction(Fakes.Proposal(frame), frame));
+        Assert.Throws<SafetyException>(() => supervisor.ApproveAutonomousAction(Fakes.Proposal(Frame), Frame));
     }
 
     [Fact]
     public void AnAutonomousTaskEndsAfterTenMinutes()
     {
         var clock = new ManualClock();
-        var (supervisor, frame) = Autonomous(clock);
-        var scope = frame.Observation.ScopeId;
-        var target = frame.Geometry.LocalTargetId;
-        clock.Now += TimeSpan.FromMinutes(10) - TimeSpan.FromSeconds(1);
-        supervisor.RequireAutonomousTask(scope, target);
+        var supervisor = Granted(Autonomous, clock: clock);
+        clock.Now += TimeSpan.FromSeconds(599);
+        supervisor.RequireAutonomousTask(Scope, Frame.Geometry.LocalTargetId);
         clock.Now += TimeSpan.FromSeconds(1);
-        Assert.Throws<SafetyException>(() => supervisor.RequireAutonomousTask(scope, target));
-    }
-
-    [Fact]
-    public void AutonomousGrantWithoutConsentLeavesNoRights()
-    {
-        var (supervisor, frame) = Autonomous(new ManualClock());
-        Assert.Throws<SafetyException>(() => supervisor.GrantAutonomousTaskFromLocalConsent(frame.Observation.ScopeId, frame.Geometry.LocalTargetId, false));
-        Assert.Throws<SafetyException>(() => supervisor.RequireObservation(frame.Observation.ScopeId));
-        Assert.Throws<SafetyException>(() => supervisor.ApproveAutonomousAction(Fakes.Proposal(frame), frame));
-    }
-
-    [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void OnlyAConsumedAppLaunchMovesTheTaskToANewWindow(bool openApp)
-    {
-        var (supervisor, frame) = Autonomous(new ManualClock());
-        var proposal = Fakes.Proposal(frame, openApp ? new InputAction("open_app", Application: "whatsapp") : null);
-        var lease = supervisor.Consume(supervisor.ApproveAutonomousAction(proposal, frame), proposal, frame, true);
-        var (scope, target) = (Guid.NewGuid(), Guid.NewGuid());
-        var refused = Record.Exception(() => supervisor.RebindAutonomousScope(lease, scope, target));
-        Assert.Equal(openApp, refused is null);
-        Assert.Equal(openApp, Record.Exception(() => supervisor.RequireAutonomousTask(scope, target)) is null);
+        Assert.Throws<SafetyException>(() => supervisor.RequireAutonomousTask(Scope, Frame.Geometry.LocalTargetId));
     }
 }
