@@ -59,4 +59,12 @@ public class BrowserTargetMatcherTests
         Assert.Null(match.Control);
         Assert.Null(match.Target);
     }
+
+    [Fact]
+    public void ImageBoundsAreTheInverseOfMap()
+    {
+        var geometry = GeometryTests.Cropped;
+        var b = BrowserTargetMatcher.ImageBounds(Fakes.Frame(geometry), new PhysicalRect(500, 250, 101, 51))!;
+        Assert.Equal(((500, 250), (600, 300)), (geometry.Map(b.Left, b.Top), geometry.Map(b.Right, b.Bottom)));
+    }
 }

@@ -34,7 +34,7 @@ public class GeometryTests
     [Theory, MemberData(nameof(Invalid))]
     public void InvalidInputIsRefused(InputAction action) => Assert.Throws<SafetyException>(action.Validate);
 
-    private static readonly Geometry Cropped = new(Guid.NewGuid(), Guid.NewGuid(), new PhysicalRect(100, 50, 1001, 501), 800, 600, 96, "monitor-1", Guid.NewGuid(), new Bounds(0.1, 0.1, 0.9, 0.9), new Bounds(0.2, 0.2, 0.6, 0.6));
+    internal static readonly Geometry Cropped = new(Guid.NewGuid(), Guid.NewGuid(), new PhysicalRect(100, 50, 1001, 501), 800, 600, 96, "monitor-1", Guid.NewGuid(), new Bounds(0.1, 0.1, 0.9, 0.9), new Bounds(0.2, 0.2, 0.6, 0.6));
 
     [Theory]
     [InlineData(0.5, 0.5, 500, 250)]

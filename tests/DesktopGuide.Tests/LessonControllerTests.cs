@@ -86,6 +86,16 @@ public class LessonControllerTests
     }
 
     [Fact]
+    public async Task AStepNotYetDoneIsPointedAtAgain()
+    {
+        using var rig = await Started();
+        rig.Api.Script.Enqueue((r, f) => Fakes.Response(r, f, Fakes.Step(f), new("NOT_YET", [], [], "Click Save first.")));
+        await rig.Controller.ObserveTurnAsync("activity");
+        Assert.Equal(["start", "activity", "locate"], rig.Api.Turns.Select(t => t.EventKind));
+        Assert.Equal((AwaitingUserAction, 2, null), (rig.Controller.State, rig.Pointer.Pointed.Count, rig.Store.Summary));
+    }
+
+    [Fact]
     public async Task AskShowsTheAnswerAndKeepsTheStep()
     {
         using var rig = await Started();
