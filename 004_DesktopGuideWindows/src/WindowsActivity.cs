@@ -22,7 +22,8 @@ public sealed class WindowsActivity : IUserActivityObserver, ICompanionHotkey
     private readonly WndProc windowProc;
     private readonly WinEventProc desktopProc;
     private nint mouseHook, keyboardHook;
-    private long lastRaised;
+    // Touched only on the hook thread.
+    private long lastChecked;
     private volatile bool assistant, observation, autonomous, tracking, hotkey, companionHotkey;
 
     public event Action? Activity;
@@ -38,7 +39,8 @@ public sealed class WindowsActivity : IUserActivityObserver, ICompanionHotkey
         windowProc = WindowMessage;
         desktopProc = (_, _, _, _, _, _, _) => Raise(SessionUnavailable);
         if (!OperatingSystem.IsWindows()) return;
-        using var ready = new ManualResetEventSlim();
+        // Not disposed: a thread that starts late may still set it after the wait below gives up.
+        var ready = new ManualResetEventSlim();
         thread = new Thread(() => Run(ready)) { IsBackground = true, Name = "Desktop Guide input hooks" };
         thread.Start();
         // The flags are read right after construction, so wait until the thread has set them.
@@ -102,8 +104,7 @@ public sealed class WindowsActivity : IUserActivityObserver, ICompanionHotkey
         if (code >= 0)
         {
             var data = Marshal.PtrToStructure<MSLLHOOKSTRUCT>(lParam);
-            if (!Assistant(data.Flags & LLMHF_INJECTED) && !ignored.ContainsKey(GetAncestor(WindowFromPoint(data.Point), GA_ROOT)))
-                Learner();
+            if (!Assistant(data.Flags & LLMHF_INJECTED)) Learner(() => GetAncestor(WindowFromPoint(data.Point), GA_ROOT));
         }
         return CallNextHookEx(mouseHook, code, wParam, lParam);
     }
@@ -114,8 +115,7 @@ public sealed class WindowsActivity : IUserActivityObserver, ICompanionHotkey
         {
             var data = Marshal.PtrToStructure<KBDLLHOOKSTRUCT>(lParam);
             // Keys go to the window in front, so typing into the app's own panels is ignored.
-            if (!Assistant(data.Flags & LLKHF_INJECTED) && !ignored.ContainsKey(GetAncestor(GetForegroundWindow(), GA_ROOT)))
-                Learner();
+            if (!Assistant(data.Flags & LLKHF_INJECTED)) Learner(() => GetAncestor(GetForegroundWindow(), GA_ROOT));
         }
         return CallNextHookEx(keyboardHook, code, wParam, lParam);
     }
@@ -127,17 +127,17 @@ public sealed class WindowsActivity : IUserActivityObserver, ICompanionHotkey
     private bool Assistant(uint injected) => injected != 0 && assistant;
 
     /// <summary>
-    /// Learner input is a takeover while autonomous control is active and activity while
-    /// observing. At most one event per 100 ms is raised, so mouse moves do not flood subscribers.
+    /// Learner input over a window other than the ignored ones is a takeover while autonomous
+    /// control is active and activity while observing. Input is looked at no more than once per
+    /// 100 ms, so mouse moves neither slow the hook nor flood subscribers.
     /// </summary>
-    private void Learner()
+    private void Learner(Func<nint> window)
     {
         var now = Environment.TickCount64;
-        if (now - Interlocked.Read(ref lastRaised) < 100) return;
-        if (autonomous) Raise(Takeover);
-        else if (observation) Raise(Activity);
-        else return;
-        Interlocked.Exchange(ref lastRaised, now);
+        if ((!autonomous && !observation) || now - lastChecked < 100) return;
+        lastChecked = now;
+        if (ignored.ContainsKey(window())) return;
+        Raise(autonomous ? Takeover : Activity);
     }
 
     /// <summary>

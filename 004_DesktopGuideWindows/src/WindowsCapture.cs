@@ -29,7 +29,7 @@ public sealed class WindowsCapture : IScreenCapture, IWindowTracker
 
     /// <summary>
     /// Visible, unowned, titled top-level windows that are neither cloaked nor tool windows (the
-    /// Alt+Tab rule), in Z order, without the app's own windows.
+    /// Alt+Tab rule), in Z order, without the app's own windows and the desktop itself.
     /// </summary>
     public IReadOnlyList<CaptureSource> ListSources()
     {
@@ -38,7 +38,7 @@ public sealed class WindowsCapture : IScreenCapture, IWindowTracker
         EnumWindows((hwnd, _) =>
         {
             GetWindowThreadProcessId(hwnd, out var process);
-            if (process != Environment.ProcessId && IsWindowVisible(hwnd) && !Cloaked(hwnd) && GetWindow(hwnd, GW_OWNER) == 0
+            if (process != Environment.ProcessId && hwnd != GetShellWindow() && IsWindowVisible(hwnd) && !Cloaked(hwnd) && GetWindow(hwnd, GW_OWNER) == 0
                 && ((uint)GetWindowLongPtrW(hwnd, GWL_EXSTYLE) & WS_EX_TOOLWINDOW) == 0 && Title(hwnd) is { Length: > 0 } title)
                 found.Add(Register(hwnd, title));
             return true;
@@ -81,7 +81,7 @@ public sealed class WindowsCapture : IScreenCapture, IWindowTracker
     }
 
     /// <summary>Makes one of the app's own windows a source, for the disposable input check.</summary>
-    public CaptureSource RegisterOwnTestWindow(nint handle, string title) => Register(handle, title);
+    public CaptureSource RegisterOwnTestWindow(nint handle, string? title) => Register(handle, title ?? "");
 
     /// <summary>
     /// A window keeps its ids for as long as it lives; only the label follows its title.

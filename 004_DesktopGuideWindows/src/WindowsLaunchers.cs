@@ -66,9 +66,9 @@ public sealed class WindowsApplicationHandoff : IApplicationHandoff
         try
         {
             // The launch runs inside the batch, so a revoke after approval still prevents it.
-            // "whatsapp:" is the protocol the WhatsApp desktop app registers for itself.
+            // "whatsapp://" is the protocol the WhatsApp desktop app registers for itself.
             permissions.ExecuteBatch(lease, frame, capture.IsForegroundAndVisible(source),
-                () => Process.Start(new ProcessStartInfo("whatsapp:") { UseShellExecute = true })?.Dispose());
+                () => Process.Start(new ProcessStartInfo("whatsapp://") { UseShellExecute = true })?.Dispose());
         }
         catch (Win32Exception) { throw new SafetyException("WhatsApp could not be opened. Install or open it yourself, then resume."); }
         var hwnd = await Front.WaitAsync(hwnd => Title(hwnd).Contains("WhatsApp", StringComparison.OrdinalIgnoreCase), before, cancellation);
