@@ -20,5 +20,6 @@ public sealed partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        SourceList.ItemTemplate = LabelTemplate;
     }
 }
