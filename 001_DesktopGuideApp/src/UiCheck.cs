@@ -140,7 +140,7 @@ internal static class UiCheck
             }
             if(scene=="autonomous-thinking")
             {
-                vm.ActiveView="lesson";vm.LessonState=DesktopGuide.Core.LessonState.Planning;vm.IsBusy=true;vm.Status="Analysing the live screen…";vm.RetryAttempt=2;
+                vm.ActiveView="lesson";vm.LessonState=DesktopGuide.Core.LessonState.Observing;vm.IsBusy=true;vm.Status="Analysing the live screen…";vm.RetryAttempt=2;
                 vm.Instruction="Reading the updated page";
                 vm.Notice="Analysis interrupted · retry 2/12. Reading a fresh screen…";
             }
@@ -166,15 +166,15 @@ internal static class UiCheck
         }
         if(scene=="lesson"||scene=="paused"||scene=="missing-target"||scene=="model-error"||scene=="loading-page")
         {
-            vm.ActiveView="lesson";vm.LessonState=scene=="paused"?DesktopGuide.Core.LessonState.PausedForPrivacy:DesktopGuide.Core.LessonState.AwaitingUserAction;
+            vm.ActiveView="lesson";vm.LessonState=scene=="paused"?DesktopGuide.Core.LessonState.Paused:DesktopGuide.Core.LessonState.AwaitingUserAction;
             vm.Status=scene=="paused"?"Paused for privacy":"Your turn";vm.Instruction="Click the workspace menu at the top left to choose your Railway workspace.";
             vm.Explanation="Before creating anything, review which workspace is selected and whether it has available project capacity. You handle billing and the final deployment.";
-            vm.ObservationConsent=true;vm.PointerConsent=false;vm.GuideMarkerState=scene=="missing-target"?GuideMarkerState.Hidden:GuideMarkerState.DemonstratingTarget;
+            vm.ObservationConsent=true;vm.PointerConsent=false;vm.GuideMarkerState=scene=="missing-target"?GuideMarkerState.MissingTarget:GuideMarkerState.Visible;
             if(scene=="missing-target")vm.Notice="No click target was identified in this image. Use Find click target for a fresh image.";
             // Applied after the common lesson state, so these overrides replace state, status and
             // marker.
-            if(scene=="model-error"){vm.LessonState=DesktopGuide.Core.LessonState.Error;vm.Status="Let's try again";vm.GuideMarkerState=GuideMarkerState.Error;vm.Notice="The image service timed out or is unavailable. Use Find click target to retry this instruction.";}
-            if(scene=="loading-page"){vm.Instruction="Wait for Railway to finish loading. I'll inspect the updated page and show the next click.";vm.LessonState=DesktopGuide.Core.LessonState.WaitingForNavigation;vm.Status="Waiting for the page";vm.GuideMarkerState=GuideMarkerState.WaitingForPage;}
+            if(scene=="model-error"){vm.LessonState=DesktopGuide.Core.LessonState.Error;vm.Status="Let's try again";vm.GuideMarkerState=GuideMarkerState.Off;vm.Notice="The image service timed out or is unavailable. Use Find click target to retry this instruction.";}
+            if(scene=="loading-page"){vm.Instruction="Wait for Railway to finish loading. I'll inspect the updated page and show the next click.";vm.LessonState=DesktopGuide.Core.LessonState.Waiting;vm.Status="Waiting for the page";vm.GuideMarkerState=GuideMarkerState.WaitingForPage;}
         }
         if(scene=="settings")vm.ActiveView="settings";if(scene=="error")vm.Notice="Couldn't reach the lesson service. Your account is signed in; retry the connection in Preferences.";if(scene=="high-contrast"){vm.ActiveView="settings";vm.HighContrast=true;}
     }
