@@ -253,7 +253,8 @@ public sealed partial class MainViewModel : ObservableObject
         1 => "Preview this window",
         _ => IsAutonomous ? "Start task" : "Start guide",
     };
-    public bool CanSubmitTask => SignedIn && !IsBusy && !HasLesson && !string.IsNullOrWhiteSpace(Goal) && SetupStep switch
+    private bool CanSetUp => SignedIn && !IsBusy && !HasLesson && !string.IsNullOrWhiteSpace(Goal);
+    public bool CanSubmitTask => CanSetUp && SetupStep switch
     {
         0 => true,
         1 => SelectedSource is not null,
@@ -355,7 +356,7 @@ public sealed partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task HelpCurrentWindowAsync()
     {
-        if (preparedWindow is not { } source || !CanSubmitTask) return;
+        if (preparedWindow is not { } source || !CanSetUp) return;
         IsBusy = true;
         Notice = "";
         try
@@ -581,6 +582,8 @@ public sealed partial class MainViewModel : ObservableObject
     private void Stop()
     {
         controller.StopLocal();
+        // Starting again asks for consent again.
+        ObservationConsent = PointerConsent = DemonstrationConsent = false;
         if (ActiveView == "lesson") ActiveView = "setup";
     }
 
@@ -628,7 +631,6 @@ public sealed partial class MainViewModel : ObservableObject
     {
         try { await controller.ForgetProgressAsync(); }
         catch (Exception exception) when (exception is not OutOfMemoryException) { Notice = Friendly(exception); }
-        ResetSetup();
     }
 
     // ---- Phone control ----
