@@ -6,11 +6,14 @@ using Avalonia.Interactivity;
 using DesktopGuide.App;
 using DesktopGuide.Core;
 
+// The assembly's one headless session runs the App, whose theme templates the companion's controls.
+[assembly: AvaloniaTestApplication(typeof(DesktopGuide.App.App))]
+
 namespace DesktopGuide.Tests;
 
 public sealed class CompanionTests
 {
-    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(App.App));
+    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(CompanionTests).Assembly);
 
     // The companion binds its view model by reflection; these two members decide its presentation.
     private sealed class Vm : INotifyPropertyChanged
