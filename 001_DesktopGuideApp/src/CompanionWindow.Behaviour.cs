@@ -202,7 +202,7 @@ public sealed partial class CompanionWindow
         this.FindControl<Border>("CompanionFrame")!.IsVisible = !launcher;
         this.FindControl<ScrollViewer>("ExpandedBody")!.IsVisible = expanded;
         this.FindControl<ScrollViewer>("CompactBody")!.IsVisible = !expanded && lesson;
-        var (width, height) = expanded ? (380, 600) : lesson ? (340, 290) : launcher ? (164, 216) : (276, 72);
+        var (width, height) = expanded ? (380, 600) : lesson ? (340, 340) : launcher ? (164, 216) : (276, 72);
         if (IsVisible)
         {
             var scaling = DesktopScaling;
