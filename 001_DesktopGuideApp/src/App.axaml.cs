@@ -378,6 +378,7 @@ public sealed class App : Application
             }
             vm.PropertyChanged += (_, args) =>
             {
+                if (args.PropertyName == nameof(MainViewModel.ReducedMotion)) pointer.ReducedMotion = vm.ReducedMotion;
                 if (args.PropertyName == nameof(MainViewModel.IsAutonomous))
                 {
                     overlay.SetMode(vm.IsAutonomous);
