@@ -13,8 +13,11 @@ public static class Fakes
 
     public static Geometry Geometry(CaptureSource source) => new(Guid.NewGuid(), source.ScopeId, new PhysicalRect(0, 0, 1920, 1080), 1920, 1080, 96, "monitor-1", source.TargetId, new Bounds(0, 0, 1, 1), new Bounds(0, 0, 1, 1));
 
+    /// <summary>A 1x1 PNG, so a preview can decode it.</summary>
+    public static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
+
     public static ScreenFrame Frame(Geometry geometry, string digest = "digest-1") =>
-        new(new Observation(Guid.NewGuid(), geometry.ScopeId, geometry.Id, geometry.ImageWidth, geometry.ImageHeight, true), geometry, [0x89, 0x50, 0x4E, 0x47], digest);
+        new(new Observation(Guid.NewGuid(), geometry.ScopeId, geometry.Id, geometry.ImageWidth, geometry.ImageHeight, true), geometry, Png, digest);
 
     public static ScreenFrame Frame() => Frame(Geometry(Source()));
 
@@ -33,7 +36,7 @@ public static class Fakes
     public static TurnResponse Response(TurnRequest request, ScreenFrame frame, GuidanceStep step, VerificationResult? verification = null, ActionProposal? proposal = null, bool completed = false) =>
         new(1, Guid.Empty, request.SessionVersion + 1, request.TurnId, frame.Observation.Id, "fake", step, verification!, proposal, completed);
 
-        public static async Task Until(Func<bool> condition)
+    public static async Task Until(Func<bool> condition)
     {
         for (var i = 0; i < 500 && !condition(); i++) await Task.Delay(10);
         Assert.True(condition());
@@ -51,7 +54,8 @@ public sealed class FakeCapture : IScreenCapture
 {
     private readonly Dictionary<Guid, Geometry> geometries = [];
     public string Digest { get; set; } = "digest-1";
-    public IReadOnlyList<CaptureSource> ListSources() => [];
+    public List<CaptureSource> Sources { get; } = [];
+    public IReadOnlyList<CaptureSource> ListSources() => Sources;
     public Task<ScreenFrame> CaptureAsync(CaptureSource source, IReadOnlyList<Bounds> masks, CancellationToken _)
     {
         _.ThrowIfCancellationRequested();
@@ -124,10 +128,10 @@ public sealed class FakeStore : ILocalSessionStore
 public sealed class FakeAudio : IAudioCapture
 {
     public byte[] Clip { get; set; } = new byte[1000];
-    public bool Recording => false;
-    public void Start() { }
-    public Task<byte[]> StopAsync() => Task.FromResult(Clip);
-    public void Cancel() { }
+    public bool Recording { get; private set; }
+    public void Start() => Recording = true;
+    public Task<byte[]> StopAsync() { Recording = false; return Task.FromResult(Clip); }
+    public void Cancel() => Recording = false;
     public void Dispose() { }
 }
 
@@ -156,9 +160,10 @@ public sealed class FakeGuidanceApi : IGuidanceApiClient
     public List<string> Intents { get; } = [];
     public List<LearnerEvent> Events { get; } = [];
     public Queue<Func<TurnRequest, ScreenFrame, TurnResponse>> Script { get; } = new();
+    public SessionCreate? Created { get; private set; }
 
     private SessionView View() => new(1, SessionId, Guid.Empty, "goal", "guide", "en", "standard", Guid.Empty, Version, State, "sandbox", false, 0, DateTimeOffset.UtcNow, "fake", Pending);
-    public Task<SessionView> CreateAsync(SessionCreate request, CancellationToken _) => Task.FromResult(View() with { ScopeId = request.ScopeId });
+    public Task<SessionView> CreateAsync(SessionCreate request, CancellationToken _) { Created = request; return Task.FromResult(View() with { ScopeId = request.ScopeId }); }
     public Task<SessionView> GetAsync(Guid s, CancellationToken _) => Task.FromResult(View());
     public Task<TurnResponse> TurnAsync(Guid session, TurnRequest request, ScreenFrame frame, CancellationToken _)
     {

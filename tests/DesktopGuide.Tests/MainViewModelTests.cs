@@ -7,8 +7,9 @@ using DesktopGuide.Platform;
 namespace DesktopGuide.Tests;
 
 /// <summary>
-/// MainViewModel's flows through the real LessonController and VoicePromptRecorder, with fakes for
-/// the desktop and the cloud. Everything runs on the headless Avalonia UI thread, as in the app.
+/// MainViewModel's flows through the real LessonController and VoicePromptRecorder, with the shared
+/// fakes for the desktop and the lesson service. Everything runs on the headless Avalonia UI
+/// thread, as in the app.
 /// </summary>
 public sealed class MainViewModelTests
 {
@@ -16,25 +17,21 @@ public sealed class MainViewModelTests
 
     static Task Ui(Func<Task> body) => Session.Dispatch(async () => { await body(); return true; }, CancellationToken.None);
 
-    static async Task Until(Func<bool> condition)
+    sealed record Rig(MainViewModel Vm, LessonRig Lesson, FakeAudio Microphone, Cloud Cloud) : IDisposable
     {
-        for (var i = 0; i < 300 && !condition(); i++) await Task.Delay(10);
-        Assert.True(condition());
-    }
-
-    sealed record Rig(MainViewModel Vm, LessonController Controller, Desk Desk, Cloud Cloud) : IDisposable
-    {
-        public void Dispose() => Controller.Dispose();
+        public void Dispose() => Lesson.Dispose();
     }
 
     static Rig Build(bool signedIn = true)
     {
-        var desk = new Desk();
+        var lesson = new LessonRig();
+        lesson.Capture.Sources.Add(lesson.Source);
+        var microphone = new FakeAudio { Clip = [.. new byte[44], 1, 2, 3] };
         var cloud = new Cloud { SignedIn = signedIn };
-        var controller = new LessonController(desk, desk, desk, desk, desk, cloud, desk, desk, desk, new PermissionSupervisor());
-        var vm = new MainViewModel(controller, cloud, cloud, new PublicConfiguration(), cloud, desk,
-            new VoicePromptRecorder(desk, cloud), desk, desk);
-        return new Rig(vm, controller, desk, cloud);
+        lesson.Api.Transcript = " Open the display settings ";
+        var vm = new MainViewModel(lesson.Controller, cloud, cloud, new PublicConfiguration(), cloud, cloud,
+            new VoicePromptRecorder(microphone, lesson.Api), lesson.Store, lesson.Activity);
+        return new Rig(vm, lesson, microphone, cloud);
     }
 
     /// <summary>Task, window list, preview and consent, then the first guided step.</summary>
@@ -47,7 +44,7 @@ public sealed class MainViewModelTests
         await vm.ContinueSetupCommand.ExecuteAsync(null);
         vm.ObservationConsent = true;
         await vm.ContinueSetupCommand.ExecuteAsync(null);
-        await Until(() => vm.LessonState == LessonState.AwaitingUserAction);
+        await Fakes.Until(() => vm.LessonState == LessonState.AwaitingUserAction);
     }
 
     [Fact]
@@ -61,7 +58,7 @@ public sealed class MainViewModelTests
         vm.Goal = "Save the report";
         await vm.ContinueSetupCommand.ExecuteAsync(null);
         Assert.Equal(1, vm.SetupStep);
-        Assert.Equal(rig.Desk.Window, Assert.Single(vm.Sources));
+        Assert.Equal(rig.Lesson.Source, Assert.Single(vm.Sources));
         Assert.False(vm.CanSubmitTask);
         vm.SelectedSource = vm.Sources[0];
         await vm.ContinueSetupCommand.ExecuteAsync(null);
@@ -71,17 +68,17 @@ public sealed class MainViewModelTests
         // Nothing starts before observation consent.
         Assert.False(vm.CanSubmitTask);
         await vm.ContinueSetupCommand.ExecuteAsync(null);
-        Assert.Null(rig.Cloud.Created);
+        Assert.Null(rig.Lesson.Api.Created);
         vm.ObservationConsent = true;
         await vm.ContinueSetupCommand.ExecuteAsync(null);
-        await Until(() => vm.LessonState == LessonState.AwaitingUserAction);
-        Assert.Equal(rig.Desk.Window, starting);
+        await Fakes.Until(() => vm.LessonState == LessonState.AwaitingUserAction);
+        Assert.Equal(rig.Lesson.Source, starting);
         Assert.Equal("lesson", vm.ActiveView);
         Assert.True(vm.HasLesson);
         Assert.Equal("Click Save", vm.Instruction);
         Assert.Equal(GuideMarkerState.Visible, vm.GuideMarkerState);
         Assert.True(vm.CanInteract && vm.CanPoint && vm.CanFindTarget);
-        Assert.Equal(("Save the report", "guide", "task"), (rig.Cloud.Created!.Goal, rig.Cloud.Created.Mode, rig.Cloud.Created.LessonId));
+        Assert.Equal(("Save the report", "guide", "task"), (rig.Lesson.Api.Created!.Goal, rig.Lesson.Api.Created.Mode, rig.Lesson.Api.Created.LessonId));
     });
 
     [Theory]
@@ -97,14 +94,14 @@ public sealed class MainViewModelTests
         if (decision == "open_browser")
         {
             // The opened page is selected and previewed, so review comes next.
-            Assert.Equal(new BrowserLaunch("edge", "https://railway.com/new"), rig.Desk.Launched);
-            Assert.Equal(rig.Desk.Browser, rig.Vm.SelectedSource);
+            Assert.Equal(new BrowserLaunch("edge", "https://railway.com/new"), rig.Cloud.Launched);
+            Assert.Equal(rig.Cloud.Browser, rig.Vm.SelectedSource);
             Assert.Equal(2, rig.Vm.SetupStep);
             Assert.True(rig.Vm.HasPreview);
         }
         else
         {
-            Assert.Null(rig.Desk.Launched);
+            Assert.Null(rig.Cloud.Launched);
             Assert.Equal(0, rig.Vm.SetupStep);
             Assert.Equal("Banking tasks can't be guided.", rig.Vm.Notice);
         }
@@ -116,13 +113,13 @@ public sealed class MainViewModelTests
         using var rig = Build();
         var vm = rig.Vm;
         await vm.TogglePromptVoiceCommand.ExecuteAsync(null);
-        Assert.True(vm.VoiceListening && rig.Desk.Recording);
+        Assert.True(vm.VoiceListening && rig.Microphone.Recording);
         Assert.Equal("Finish", vm.VoiceButtonLabel);
         await vm.TogglePromptVoiceCommand.ExecuteAsync(null);
         Assert.Equal("Open the display settings", vm.Goal);
         Assert.False(vm.VoiceListening || vm.VoiceTranscribing);
         // An empty clip leaves the goal alone and says why.
-        rig.Desk.Clip = new byte[44];
+        rig.Microphone.Clip = new byte[44];
         await vm.TogglePromptVoiceCommand.ExecuteAsync(null);
         await vm.TogglePromptVoiceCommand.ExecuteAsync(null);
         Assert.Equal("Open the display settings", vm.Goal);
@@ -138,14 +135,14 @@ public sealed class MainViewModelTests
         vm.PauseCommand.Execute(null);
         Assert.True(vm.IsPaused);
         Assert.False(vm.CanInteract);
-        await Until(() => rig.Cloud.Intents.Contains("pause"));
+        await Fakes.Until(() => rig.Lesson.Api.Intents.Contains("pause"));
         await vm.ResumeCommand.ExecuteAsync(null);
         Assert.True(vm.IsPaused);
-        Assert.DoesNotContain("resume", rig.Cloud.Intents);
+        Assert.DoesNotContain("resume", rig.Lesson.Api.Intents);
         vm.ResumeConsent = true;
         await vm.ResumeCommand.ExecuteAsync(null);
-        await Until(() => vm.LessonState == LessonState.AwaitingUserAction);
-        Assert.Contains("resume", rig.Cloud.Intents);
+        await Fakes.Until(() => vm.LessonState == LessonState.AwaitingUserAction);
+        Assert.Contains("resume", rig.Lesson.Api.Intents);
         // Consent covers one resume.
         Assert.False(vm.ResumeConsent);
     });
@@ -160,10 +157,10 @@ public sealed class MainViewModelTests
         var pause = new RemoteCommand(Guid.NewGuid(), "pause", null, DateTimeOffset.UtcNow.AddMinutes(1));
         rig.Cloud.Commands.Enqueue(pause);
         vm.PhoneControl = true;
-        await Until(() => vm.IsPaused);
+        await Fakes.Until(() => vm.IsPaused);
         Assert.Equal("AwaitingUserAction", rig.Cloud.Polls[0].Status.State);
         // The next poll, two seconds on, carries the acknowledgement.
-        await Until(() => rig.Cloud.Polls.Count > 1);
+        await Fakes.Until(() => rig.Cloud.Polls.Count > 1);
         Assert.Equal(new RemoteAcknowledgement(pause.Id, true, "Done: pause."), rig.Cloud.Polls[1].Acknowledgement);
         Assert.True(rig.Cloud.Polls[1].Status.CanResume);
         vm.PhoneControl = false;
@@ -194,95 +191,19 @@ public sealed class MainViewModelTests
         Assert.False(vm.IsServiceReady);
     });
 
-    static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
-
-    /// <summary>The desktop: one window always in front, a steady screen, and a microphone.</summary>
-    sealed class Desk : IScreenCapture, IWindowTracker, IUserActivityObserver, IPointerGuide, IInputExecutor,
-        ILocalSessionStore, IAudioCapture, ISpeechPlayback, IBrowserLauncher
+    /// <summary>The browser, its planner, the phone relay and sign-in in one.</summary>
+    sealed class Cloud : IBrowserPlanner, IBrowserLauncher, IRemoteAgentClient, ILoginSession, IAccountConnection
     {
-        public CaptureSource Window { get; } = new(Guid.NewGuid(), Guid.NewGuid(), "Report editor", "window");
-        public CaptureSource Browser { get; } = new(Guid.NewGuid(), Guid.NewGuid(), "Railway · Edge", "window");
+        public CaptureSource Browser { get; } = Fakes.Source("Railway · Edge");
         public BrowserLaunch? Launched;
-        public byte[] Clip = [.. new byte[44], 1, 2, 3];
-        public IReadOnlyList<CaptureSource> ListSources() => [Window];
-        public Task<ScreenFrame> CaptureAsync(CaptureSource source, IReadOnlyList<Bounds> masks, CancellationToken cancellation)
-        {
-            var geometry = new Geometry(Guid.NewGuid(), source.ScopeId, new PhysicalRect(0, 0, 100, 100), 1, 1, 96, "m", source.TargetId, new Bounds(0, 0, 1, 1), new Bounds(0, 0, 1, 1));
-            return Task.FromResult(new ScreenFrame(new Observation(Guid.NewGuid(), source.ScopeId, geometry.Id, 1, 1, true), geometry, Png, "same"));
-        }
-        public Task<CaptureSource> OpenAsync(BrowserLaunch plan, CancellationToken cancellation) { Launched = plan; return Task.FromResult(Browser); }
-        public bool IsForegroundAndVisible(CaptureSource source) => true;
-        public bool IsCurrentGeometry(CaptureSource source, Geometry geometry) => true;
-        public bool IsPointVisible(CaptureSource source, int x, int y) => true;
-        public bool HasMeaningfulChange(ScreenFrame before, ScreenFrame after) => false;
-        public bool IsGuidanceTargetCurrent(ScreenFrame before, ScreenFrame after, Target target) => true;
-        public bool IsLocked => false;
-        public event Action Activity { add { } remove { } }
-        public event Action Takeover { add { } remove { } }
-        public event Action EmergencyStop { add { } remove { } }
-        public event Action SessionUnavailable { add { } remove { } }
-        public bool IsAssistantInputActive { get; set; }
-        public void IgnoreWindow(nint handle) { }
-        public bool HotkeyRegistered => true;
-        public bool TrackingAvailable => true;
-        public bool ObservationEnabled { get; set; }
-        public Task PointAsync(ScreenFrame frame, Target target, CaptureSource source, CancellationToken cancellation) => Task.CompletedTask;
-        public void Hide() { }
-        public Task<ActionReceipt> ExecuteAsync(LocalCapability capability, ActionProposal proposal, ScreenFrame frame, CaptureSource source, CancellationToken cancellation) => throw new SafetyException("no input in these tests");
-        public void ReleaseHeldControls() { }
-        public Guid DeviceId { get; } = Guid.NewGuid();
-        public void SaveSummary(string lessonId, int completedSteps) { }
-        public (string LessonId, int CompletedSteps)? ReadSummary() => null;
-        public void Clear() { }
-        public bool Recording { get; private set; }
-        public void Start() => Recording = true;
-        public Task<byte[]> StopAsync() { Recording = false; return Task.FromResult(Clip); }
-        public void Cancel() => Recording = false;
-        public void Stop() { }
-        public void Play(byte[] wav) { }
-        public void Dispose() { }
-    }
-
-    /// <summary>The lesson service, browser planner, phone relay and sign-in in one.</summary>
-    sealed class Cloud : IGuidanceApiClient, IBrowserPlanner, IRemoteAgentClient, ILoginSession, IAccountConnection
-    {
-        public SessionCreate? Created;
-        SessionView? view;
-        public List<string> Intents = [];
         public BrowserPlanResponse Plan = new(1, "choose_window", null, null, null, "mock");
         public string? PlannedGoal;
         public Queue<RemoteCommand> Commands = new();
         public List<RemotePoll> Polls = [];
         public Exception? CheckFails;
 
-        public Task<SessionView> CreateAsync(SessionCreate request, CancellationToken cancellation)
-        {
-            Created = request;
-            view = new SessionView(1, Guid.NewGuid(), request.DeviceId, request.Goal, request.Mode, "en", request.DetailLevel,
-                request.ScopeId, 0, "ACTIVE", request.LessonId, request.SaveProgress, 0, DateTimeOffset.UtcNow, "mock", null);
-            return Task.FromResult(view);
-        }
-        public Task<SessionView> GetAsync(Guid session, CancellationToken cancellation) => Task.FromResult(view!);
-        public Task<SessionView> IntentAsync(Guid session, string intent, int version, CancellationToken cancellation)
-        {
-            Intents.Add(intent);
-            return Task.FromResult(view = view! with { SessionVersion = version + 1 });
-        }
-        public Task<TurnResponse> TurnAsync(Guid session, TurnRequest request, ScreenFrame frame, CancellationToken cancellation)
-        {
-            var seen = frame.Observation.Id;
-            var step = new GuidanceStep(Guid.NewGuid(), seen, "Click Save", "Saves the report.",
-                new Target("rectangle", "normalized_source_image", frame.Geometry.Id, new Bounds(.1, .1, .2, .2), "Save"), "click",
-                [new Postcondition("visible", "Saved")], [], [new Evidence(seen, "Save button")], []);
-            view = view! with { SessionVersion = request.SessionVersion + 1 };
-            return Task.FromResult(new TurnResponse(1, session, request.SessionVersion + 1, request.TurnId, seen, "mock", step, null!, null, false));
-        }
-        public Task<QuestionResponse> QuestionAsync(Guid session, int version, string text, CancellationToken cancellation) => Task.FromResult(new QuestionResponse("Top right.", "mock"));
-        public Task EventAsync(Guid session, LearnerEvent request, CancellationToken cancellation) => Task.CompletedTask;
-        public Task<string> TranscribeAsync(byte[] wav, CancellationToken cancellation) => Task.FromResult(" Open the display settings ");
-        public Task<byte[]> SynthesizeAsync(string text, CancellationToken cancellation) => Task.FromResult(Array.Empty<byte>());
-        public Task DeleteAsync(Guid session, CancellationToken cancellation) => Task.CompletedTask;
         public Task<BrowserPlanResponse> PlanAsync(string goal, CancellationToken cancellation) { PlannedGoal = goal; return Task.FromResult(Plan); }
+        public Task<CaptureSource> OpenAsync(BrowserLaunch plan, CancellationToken cancellation) { Launched = plan; return Task.FromResult(Browser); }
 
         public Task<RemoteLease> RegisterAsync(RemoteRegistration request, CancellationToken cancellation) => Task.FromResult(new RemoteLease(1, Guid.NewGuid(), "key", DateTimeOffset.UtcNow.AddHours(1)));
         public Task<RemotePollResponse> PollAsync(RemoteLease lease, RemotePoll request, CancellationToken cancellation)
