@@ -93,12 +93,14 @@ public sealed partial class MainViewModel : ObservableObject
 
     // ---- Account ----
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowSignIn), nameof(ShowTask), nameof(ShowLesson), nameof(CanSubmitTask), nameof(CompanionStatus))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowSignIn), nameof(ShowTask), nameof(ShowLesson), nameof(CanSubmitTask), nameof(CompanionStatus), nameof(AccountName))]
     private bool signedIn;
     [ObservableProperty] private bool isSigningIn;
     [ObservableProperty] private bool isServiceReady;
     [ObservableProperty] private string connectionStatus = "Lesson service not checked yet.";
     [ObservableProperty] private bool rememberMe;
+
+    public string? AccountName => SignedIn ? login.AccountName : null;
 
     partial void OnRememberMeChanged(bool value) => login.RememberMe = value;
 
