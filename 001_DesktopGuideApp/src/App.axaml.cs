@@ -315,6 +315,9 @@ public sealed class App : Application
                 if (proposal is null || controller.Mode != InteractionMode.Demonstrate) return;
                 approval = new ApprovalWindow(proposal, async () =>
                 {
+                    // Approving activates the approval window, so the chosen window comes back to
+                    // the front before the demonstration checks it.
+                    if (vm.SelectedSource is { } source) StartGuide(source);
                     try { await controller.DemonstrateAsync(proposal); }
                     catch (SafetyException exception) { vm.Notice = exception.Message; }
                 });

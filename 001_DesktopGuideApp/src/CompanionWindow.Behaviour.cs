@@ -144,6 +144,7 @@ public sealed partial class CompanionWindow
                 vm?.CheckScreenCommand.Execute(null);
                 break;
             case "ResumeButton" or "CompactResumeButton":
+                ReturnToTask?.Invoke();
                 vm?.ResumeCommand.Execute(null);
                 break;
             case "PanelButton":
