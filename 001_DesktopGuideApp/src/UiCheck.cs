@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Media.Imaging;
-using Avalonia.Threading;
 using DesktopGuide.App.Services;
 using DesktopGuide.Platform;
 using System.Text.Json;
@@ -50,8 +49,8 @@ internal static class UiCheck
                 ApplyScene(vm,scene);
             }
             // The 500 ms delay gives layout and bindings time to settle before the first render;
-            // exceptions thrown inside this callback are not caught by the surrounding catch.
-            DispatcherTimer.RunOnce(async()=>
+            // the rendering stays inside the try, so its failures reach the catch below.
+            await Task.Delay(500);
             {
                 // Window size is truncated to whole pixels at 96 DPI, so the image is one pixel
                 // per device-independent unit.
@@ -116,7 +115,7 @@ internal static class UiCheck
                 // path; other runs shut the lifetime down directly.
                 if(Program.Arguments.Contains("--companion-motion-check"))vm.ExitAppCommand.Execute(null);else desktop.Shutdown();
                 services.Dispose();
-            },TimeSpan.FromMilliseconds(500));
+            }
         }
         catch(Exception exception)when(exception is not OutOfMemoryException){await File.WriteAllTextAsync(Path.Combine(directory,"ui-check-error.json"),JsonSerializer.Serialize(new{error=exception.GetType().Name,status="failed"}));desktop.Shutdown(1);services.Dispose();}
         finally{if(auth&&File.Exists(".local/browser-auth-request.json"))File.Delete(".local/browser-auth-request.json");}

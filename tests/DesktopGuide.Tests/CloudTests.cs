@@ -143,6 +143,18 @@ public sealed class CloudTests(CloudStandIn cloud) : IClassFixture<CloudStandIn>
         Assert.Equal("Bearer issued", handler.Seen!.Headers.Authorization!.ToString());
     }
 
+    [Theory]
+    [InlineData(HttpStatusCode.ServiceUnavailable, typeof(HttpRequestException))]
+    [InlineData(HttpStatusCode.BadRequest, typeof(SignInException))]
+    public async Task A_refresh_the_server_fails_keeps_the_sign_in_and_a_rejected_one_ends_it(HttpStatusCode status, Type expected)
+    {
+        using var login = new CognitoLogin(new PublicConfiguration { AuthMode = "cognito", CognitoDomain = "http://127.0.0.1:9" },
+            new HttpClient(new Answer(status)), "saved-refresh", Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bin"));
+        Assert.IsType(expected, await Record.ExceptionAsync(() => login.GetAccessAsync(None)));
+        // A kept refresh token is presented again; a rejected one is gone, so sign-in is asked for.
+        Assert.IsType(expected, await Record.ExceptionAsync(() => login.GetAccessAsync(None)));
+    }
+
     [Fact]
     public async Task Cognito_signs_in_with_pkce_refreshes_and_signs_out()
     {

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IdentityModel.Tokens.Jwt;
+using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -200,8 +201,11 @@ public sealed class CognitoLogin : ILoginSession, IDisposable
         }
         catch (OperationCanceledException ex) when (!cancellation.IsCancellationRequested)
         {
-            throw new SignInException(
-                "Sign-in timed out after three minutes. Click Sign in to try again.", ex);
+            // Only a sign-out moves the epoch on while this flow runs; a second sign-in is refused
+            // above.
+            throw new SignInException(epoch != Volatile.Read(ref credentialEpoch)
+                ? "Sign-in stopped because you signed out. Click Sign in to try again."
+                : "Sign-in timed out after three minutes. Click Sign in to try again.", ex);
         }
         catch (HttpRequestException ex)
         {
@@ -276,8 +280,10 @@ public sealed class CognitoLogin : ILoginSession, IDisposable
                 throw new OperationCanceledException("Credential refresh was superseded");
             if (!response.IsSuccessStatusCode)
             {
-                // A rejected refresh token is also removed from disk, so it is not retried on the
-                // next call.
+                // A rejected refresh token (400 or 401) is also removed from disk, so it is not
+                // retried on the next call. A server error or throttling keeps it for a retry.
+                if (response.StatusCode is not (HttpStatusCode.BadRequest or HttpStatusCode.Unauthorized))
+                    response.EnsureSuccessStatusCode();
                 ClearTokens();
                 Changed?.Invoke();
                 throw new SignInException(
