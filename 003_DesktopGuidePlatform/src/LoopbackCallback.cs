@@ -136,12 +136,19 @@ public sealed class LoopbackCallback : IDisposable
                     await complete(code, cancellation);
                 }
 
-                await RespondAsync(
-                    stream,
-                    true,
-                    complete is null ? "Return to Desktop Guide to finish sign-in." : "Your account is ready. Return to Desktop Guide to choose your lesson.",
-                    cancellation
-                );
+                try
+                {
+                    await RespondAsync(
+                        stream,
+                        true,
+                        complete is null ? "Return to Desktop Guide to finish sign-in." : "Your account is ready. Return to Desktop Guide to choose your lesson.",
+                        cancellation
+                    );
+                }
+                catch (Exception e) when (e is IOException or OperationCanceledException)
+                {
+                    // A browser gone by now does not undo a finished sign-in or a valid code.
+                }
                 return code;
             }
             catch (Exception)
