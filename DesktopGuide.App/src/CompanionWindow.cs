@@ -161,8 +161,8 @@ public sealed partial class CompanionWindow : Window
                     Width = 164,
                     Height = 216,
                     Spacing = 0,
-                    VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Bottom,
-                    HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Right,
+                    VerticalAlignment = Avalonia.Layout.VerticalAlignment.Bottom,
+                    HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
                     Children =
                     {
                         Named(new Button
@@ -171,7 +171,7 @@ public sealed partial class CompanionWindow : Window
                             Padding = new Thickness(0),
                             Background = Brushes.Transparent,
                             BorderBrush = Brushes.Transparent,
-                            HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Center,
+                            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
                             [ToolTip.TipProperty] = "Click to record up to 30 seconds. Finish sends the clip to Gemini via AWS.",
                             [AutomationProperties.NameProperty] = "Start listening for a spoken task",
                             Content = new AgentBlob
@@ -188,10 +188,10 @@ public sealed partial class CompanionWindow : Window
                             BorderThickness = new Thickness(1),
                             CornerRadius = new CornerRadius(14),
                             Padding = new Thickness(10, 5, 10, 5),
-                            HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Center,
+                            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
                             Child = new StackPanel
                             {
-                                Orientation = global::Avalonia.Layout.Orientation.Horizontal,
+                                Orientation = Avalonia.Layout.Orientation.Horizontal,
                                 Spacing = 4,
                                 Children =
                                 {
@@ -206,7 +206,7 @@ public sealed partial class CompanionWindow : Window
                                         Classes = { "accent" },
                                         FontSize = 11,
                                         FontWeight = FontWeight.SemiBold,
-                                        VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center
+                                        VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
                                     },
                                     Named(new Button
                                     {
@@ -224,7 +224,7 @@ public sealed partial class CompanionWindow : Window
                         {
                             BorderThickness = new Thickness(1),
                             CornerRadius = new CornerRadius(12),
-                            HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Center,
+                            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
                             Margin = new Thickness(0, 6, 0, 0),
                             Child = new Button
                             {
@@ -265,12 +265,12 @@ public sealed partial class CompanionWindow : Window
                                     {
                                         Classes = { "quiet" },
                                         Padding = new Thickness(10, 4, 10, 4),
-                                        HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Stretch,
-                                        HorizontalContentAlignment = global::Avalonia.Layout.HorizontalAlignment.Left,
+                                        HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch,
+                                        HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Left,
                                         [AutomationProperties.NameProperty] = "Open or collapse Desktop Guide",
                                         Content = new StackPanel
                                         {
-                                            Orientation = global::Avalonia.Layout.Orientation.Horizontal,
+                                            Orientation = Avalonia.Layout.Orientation.Horizontal,
                                             Spacing = 11,
                                             Children =
                                             {
@@ -289,12 +289,12 @@ public sealed partial class CompanionWindow : Window
                                                 },
                                                 new StackPanel
                                                 {
-                                                    VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center,
+                                                    VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
                                                     Spacing = 2,
                                                     Children =
                                                     {
                                                         new TextBlock { Text = "Desktop Guide", FontWeight = FontWeight.SemiBold, FontSize = 13 },
-                                                        new TextBlock { [!TextBlock.TextProperty] = new ReflectionBinding("CompanionStatus"), FontSize = 11, Classes = { "muted" }, TextTrimming = TextTrimming.CharacterEllipsis, TextWrapping = global::Avalonia.Media.TextWrapping.NoWrap, MaxWidth = 170 }
+                                                        new TextBlock { [!TextBlock.TextProperty] = new ReflectionBinding("CompanionStatus"), FontSize = 11, Classes = { "muted" }, TextTrimming = TextTrimming.CharacterEllipsis, TextWrapping = Avalonia.Media.TextWrapping.NoWrap, MaxWidth = 170 }
                                                     }
                                                 }
                                             }
@@ -309,7 +309,7 @@ public sealed partial class CompanionWindow : Window
                                         Width = 36,
                                         MinHeight = 34,
                                         Padding = new Thickness(4),
-                                        VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center,
+                                        VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
                                         [ToolTip.TipProperty] = "Stop and end observation",
                                         [AutomationProperties.NameProperty] = "Stop and end observation"
                                     },
@@ -323,7 +323,7 @@ public sealed partial class CompanionWindow : Window
                                         MinHeight = 34,
                                         Padding = new Thickness(8, 4, 8, 4),
                                         FontSize = 12,
-                                        VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center,
+                                        VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
                                         [ToolTip.TipProperty] = "Stop the task and completely quit Desktop Guide",
                                         [AutomationProperties.NameProperty] = "Exit Desktop Guide completely"
                                     }
@@ -403,7 +403,7 @@ public sealed partial class CompanionWindow : Window
                                                     // that value is true.
                                                     [!ToggleButton.IsCheckedProperty] = new ReflectionBinding("ResumeConsent"),
                                                     FontSize = 12,
-                                                    Content = new TextBlock { [!TextBlock.TextProperty] = new ReflectionBinding("ResumeConsentLabel"), TextWrapping = global::Avalonia.Media.TextWrapping.Wrap }
+                                                    Content = new TextBlock { [!TextBlock.TextProperty] = new ReflectionBinding("ResumeConsentLabel"), TextWrapping = Avalonia.Media.TextWrapping.Wrap }
                                                 },
                                                 Named(new Button
                                                 {
@@ -462,7 +462,7 @@ public sealed partial class CompanionWindow : Window
                                                         {
                                                             [Grid.ColumnProperty] = 1,
                                                             Spacing = 6,
-                                                            VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center,
+                                                            VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
                                                             Children =
                                                             {
                                                                 new TextBlock { [!TextBlock.TextProperty] = new ReflectionBinding("VoiceStatus"), FontSize = 12, Classes = { "accent" } },
@@ -474,7 +474,7 @@ public sealed partial class CompanionWindow : Window
                                                                     Padding = new Thickness(10, 6),
                                                                     MinHeight = 30,
                                                                     FontSize = 12,
-                                                                    HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Left
+                                                                    HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left
                                                                 }
                                                             }
                                                         }
@@ -486,14 +486,14 @@ public sealed partial class CompanionWindow : Window
                                                     [!Button.CommandProperty] = new ReflectionBinding("CancelVoicePromptCommand"),
                                                     [!Visual.IsVisibleProperty] = new ReflectionBinding("VoiceListening"),
                                                     Classes = { "quiet" },
-                                                    HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Left,
+                                                    HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
                                                     Padding = new Thickness(0, 4, 0, 4)
                                                 },
                                                 Named(new TextBox
                                                 {
                                                     [!TextBox.TextProperty] = new ReflectionBinding("Goal"),
                                                     AcceptsReturn = true,
-                                                    TextWrapping = global::Avalonia.Media.TextWrapping.Wrap,
+                                                    TextWrapping = Avalonia.Media.TextWrapping.Wrap,
                                                     MinHeight = 80,
                                                     MaxHeight = 120,
                                                     PlaceholderText = "Or type what you want to do…",
@@ -504,7 +504,7 @@ public sealed partial class CompanionWindow : Window
                                                     ColumnDefinitions = new ColumnDefinitions("*,Auto,*"),
                                                     Children =
                                                     {
-                                                        new TextBlock { Text = "Guided", Classes = { "accent" }, FontWeight = FontWeight.SemiBold, VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center },
+                                                        new TextBlock { Text = "Guided", Classes = { "accent" }, FontWeight = FontWeight.SemiBold, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center },
                                                         new ToggleSwitch
                                                         {
                                                             [Grid.ColumnProperty] = 1,
@@ -514,7 +514,7 @@ public sealed partial class CompanionWindow : Window
                                                             OffContent = "",
                                                             [AutomationProperties.NameProperty] = "Autonomous mode: off is Guided, on is Autonomous"
                                                         },
-                                                        new TextBlock { Text = "Autonomous", Classes = { "accent" }, FontWeight = FontWeight.SemiBold, [Grid.ColumnProperty] = 2, VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center, HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Right }
+                                                        new TextBlock { Text = "Autonomous", Classes = { "accent" }, FontWeight = FontWeight.SemiBold, [Grid.ColumnProperty] = 2, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right }
                                                     }
                                                 },
                                                 new TextBlock { [!TextBlock.TextProperty] = new ReflectionBinding("TaskModeDescription"), FontSize = 12, Classes = { "muted" } },
@@ -523,7 +523,7 @@ public sealed partial class CompanionWindow : Window
                                                     [!ToggleButton.IsCheckedProperty] = new ReflectionBinding("AutonomousConsent"),
                                                     [!Visual.IsVisibleProperty] = new ReflectionBinding("IsAutonomous"),
                                                     [!InputElement.IsEnabledProperty] = new ReflectionBinding("!IsBusy"),
-                                                    Content = new TextBlock { Text = "Allow control of this window and WhatsApp if named in my task", TextWrapping = global::Avalonia.Media.TextWrapping.Wrap, FontSize = 12 }
+                                                    Content = new TextBlock { Text = "Allow control of this window and WhatsApp if named in my task", TextWrapping = Avalonia.Media.TextWrapping.Wrap, FontSize = 12 }
                                                 },
                                                 new Button
                                                 {
@@ -532,8 +532,8 @@ public sealed partial class CompanionWindow : Window
                                                     [!Button.CommandProperty] = new ReflectionBinding("HelpCurrentWindowCommand"),
                                                     [!Visual.IsVisibleProperty] = new ReflectionBinding("HasPreparedWindow"),
                                                     [!InputElement.IsEnabledProperty] = new ReflectionBinding("CanSubmitTask"),
-                                                    HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Stretch,
-                                                    HorizontalContentAlignment = global::Avalonia.Layout.HorizontalAlignment.Center
+                                                    HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch,
+                                                    HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center
                                                 },
                                                 new Button
                                                 {
@@ -541,8 +541,8 @@ public sealed partial class CompanionWindow : Window
                                                     Classes = { "primary" },
                                                     [!Button.CommandProperty] = new ReflectionBinding("ContinueSetupCommand"),
                                                     [!InputElement.IsEnabledProperty] = new ReflectionBinding("CanSubmitTask"),
-                                                    HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Stretch,
-                                                    HorizontalContentAlignment = global::Avalonia.Layout.HorizontalAlignment.Center
+                                                    HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch,
+                                                    HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center
                                                 },
                                                 new Expander
                                                 {
@@ -584,7 +584,7 @@ public sealed partial class CompanionWindow : Window
                                                 new TextBlock { [!TextBlock.TextProperty] = new ReflectionBinding("MarkerStatus"), Classes = { "accent" }, FontSize = 12 },
                                                 new WrapPanel
                                                 {
-                                                    Orientation = global::Avalonia.Layout.Orientation.Horizontal,
+                                                    Orientation = Avalonia.Layout.Orientation.Horizontal,
                                                     Children =
                                                     {
                                                         Named(new Button { Content = "Find click target", Classes = { "primary" }, [!InputElement.IsEnabledProperty] = new ReflectionBinding("CanFindTarget"), Margin = new Thickness(0,0,8,8) }, "FindTargetButton"),
@@ -607,7 +607,7 @@ public sealed partial class CompanionWindow : Window
                                                             // in one view carries over to the other.
                                                             [!ToggleButton.IsCheckedProperty] = new ReflectionBinding("ResumeConsent"),
                                                             FontSize = 12,
-                                                            Content = new TextBlock { [!TextBlock.TextProperty] = new ReflectionBinding("ResumeConsentLabel"), TextWrapping = global::Avalonia.Media.TextWrapping.Wrap }
+                                                            Content = new TextBlock { [!TextBlock.TextProperty] = new ReflectionBinding("ResumeConsentLabel"), TextWrapping = Avalonia.Media.TextWrapping.Wrap }
                                                         },
                                                         Named(new Button
                                                         {
@@ -622,7 +622,7 @@ public sealed partial class CompanionWindow : Window
                                                     [!TextBox.TextProperty] = new ReflectionBinding("Question"),
                                                     PlaceholderText = "Ask about this step…",
                                                     [!InputElement.IsEnabledProperty] = new ReflectionBinding("CanInteract"),
-                                                    TextWrapping = global::Avalonia.Media.TextWrapping.Wrap,
+                                                    TextWrapping = Avalonia.Media.TextWrapping.Wrap,
                                                     [AutomationProperties.NameProperty] = "Ask about this step"
                                                 },
                                                 new WrapPanel
@@ -647,7 +647,7 @@ public sealed partial class CompanionWindow : Window
                                         {
                                             Content = "Account & preferences",
                                             Classes = { "quiet" },
-                                            HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Left,
+                                            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
                                             Padding = new Thickness(0, 6, 0, 6)
                                         }, "PanelButton"),
                                         new TextBlock { [!TextBlock.TextProperty] = new ReflectionBinding("CompanionHotkeyStatus"), FontSize = 11, Classes = { "muted" } }
