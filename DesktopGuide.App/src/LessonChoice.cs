@@ -1,12 +1,12 @@
 namespace DesktopGuide.App;
 
 /// <summary>
-/// Поддерживаемый сценарий пошагового режима.
+/// A supported step-by-step lesson.
 /// </summary>
-/// <param name="Id">Стабильный идентификатор урока.</param>
-/// <param name="Title">Пользовательское название урока.</param>
-/// <param name="Description">Краткое описание для кнопки выбора.</param>
-/// <param name="Goal">Цель, которую нужно достичь в уроке.</param>
+/// <param name="Id">The lesson's stable id.</param>
+/// <param name="Title">The lesson's name as the learner sees it.</param>
+/// <param name="Description">A short description for its choice button.</param>
+/// <param name="Goal">The goal the lesson works toward.</param>
 public sealed record LessonChoice(
     string Id,
     string Title,
