@@ -70,7 +70,7 @@ public sealed class CognitoLogin : ILoginSession, IDisposable
             {
                 rememberMe = value;
                 // Turning RememberMe off also removes any refresh token already saved.
-                if (!value && File.Exists(TokenPath)) File.Delete(TokenPath);
+                if (!value && File.Exists(tokenPath)) File.Delete(tokenPath);
             }
         }
     }
@@ -83,7 +83,6 @@ public sealed class CognitoLogin : ILoginSession, IDisposable
     public bool IsMock => config.AuthMode == "mock";
     public string? AccountName { get; private set; }
     public event Action? Changed;
-    private string TokenPath => tokenPath;
 
     private static string Random() =>
         Base64UrlEncoder.Encode(RandomNumberGenerator.GetBytes(32));
@@ -241,8 +240,8 @@ public sealed class CognitoLogin : ILoginSession, IDisposable
             // with DPAPI for the current Windows user.
             if (rememberMe && refresh != null)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(TokenPath)!);
-                File.WriteAllBytes(TokenPath,
+                Directory.CreateDirectory(Path.GetDirectoryName(tokenPath)!);
+                File.WriteAllBytes(tokenPath,
                     ProtectedData.Protect(Encoding.UTF8.GetBytes(refresh), null,
                         DataProtectionScope.CurrentUser));
             }
@@ -260,9 +259,9 @@ public sealed class CognitoLogin : ILoginSession, IDisposable
             if (access != null &&
                 expires > DateTimeOffset.UtcNow.AddSeconds(60)) return access;
             // The stored token is read only when none is in memory, for example after a restart.
-            if (RememberMe && refresh == null && File.Exists(TokenPath))
+            if (RememberMe && refresh == null && File.Exists(tokenPath))
                 refresh = Encoding.UTF8.GetString(ProtectedData.Unprotect(
-                        File.ReadAllBytes(TokenPath), null, DataProtectionScope.CurrentUser));
+                        File.ReadAllBytes(tokenPath), null, DataProtectionScope.CurrentUser));
             if (refresh == null)
                 throw new SignInException("Sign in before starting a cloud lesson.");
             var epoch = Volatile.Read(ref credentialEpoch);
@@ -333,7 +332,7 @@ public sealed class CognitoLogin : ILoginSession, IDisposable
         expires = default;
         AccountName = null;
         lock (storageGate)
-            if (File.Exists(TokenPath)) File.Delete(TokenPath);
+            if (File.Exists(tokenPath)) File.Delete(tokenPath);
     }
 
     public void Dispose()
